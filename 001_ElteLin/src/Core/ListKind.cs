@@ -1,0 +1,3 @@
+namespace ElteLin.Core;
+
+public enum ListKind { Domains, Ips }

@@ -1,0 +1,3 @@
+namespace ElteLin.Core;
+
+public enum LogLevel { Info, Ok, Warn, Error, Raw }
