@@ -229,7 +229,7 @@ public static class Zapret2
             List<(ZipArchiveEntry Entry, string Name)> entries;
             using (var zip = ZipFile.OpenRead(archive))
             {
-                string modify = SafeZip.Check(zip);
+                string? modify = SafeZip.Check(zip);
                 if (modify != null) return new UpdateReport(false, modify);
                 // Entries that Clean rejects (null) and folder entries (ending in '/') are dropped
                 // before any mapping.
@@ -308,8 +308,8 @@ public static class Zapret2
     /// <summary>The top-level folder of a packed name with its slash (for example "zapret2-v0.9.4/")</summary>
     internal static string TopFolder(string name) => name.Split('/')[0] + "/";
 
-    /// <returns>Empty on success, otherwise why not</returns>
-    public static string Start(string preset)
+    /// <returns>null on success, otherwise why not</returns>
+    public static string? Start(string preset)
     {
         // winws (Zapret) and winws2 both divert the same traffic, so they are not run together.
         if (Bypass.IsRunning("winws"))

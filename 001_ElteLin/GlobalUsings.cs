@@ -1,0 +1,2 @@
+global using Path = System.IO.Path;
+global using Avalonia.Input.Platform;

@@ -1,0 +1,7 @@
+#!/usr/bin/env bash
+# Builds Start.exe into out/ and the app into out/App/, then runs the tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build 002_part/Start.csproj -c Release -o out
+dotnet build 001_ElteLin/ElteLin.csproj -c Release -o out/App
+dotnet test tests/ElteLin.Tests -c Release "$@"
