@@ -166,7 +166,7 @@ public static class ZapretUpdater
     }
 
     /// Свои файлы из старой папки, которые нельзя терять.
-    static readonly string[] UserFileMasks = { @"lists\*-user.txt", @"utils\game_filter.enabled" };
+    static readonly string[] UserFileMasks = { "lists/*-user.txt", "utils/game_filter.enabled" };
 
     static readonly string[] Drivers = Bypass.Drivers;
 
