@@ -36,10 +36,11 @@ public class ByeDpiTests
         using var stands = new Stands();
         Install();
         Exec.Run("reg.exe", $"add \"{Key}\" /v ProxyServer /t REG_SZ /d \"corp:3128\" /f", 10000);
+        var port = Stands.FreePort();
 
-        Assert.Null(ByeDpi.Connect("-d1", 18081, ""));
-        Assert.Contains("socks=127.0.0.1:18081", Proxy());
-        using var http = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy("socks5://127.0.0.1:18081") });
+        Assert.Null(ByeDpi.Connect("-d1", port, ""));
+        Assert.Contains($"socks=127.0.0.1:{port}", Proxy());
+        using var http = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy($"socks5://127.0.0.1:{port}") });
         var page = await http.GetStringAsync(Environment.GetEnvironmentVariable("BRITEREL_GITHUB") + "/raw.githubusercontent.com/sites/ok.html");
         Assert.Contains("stand-in site ok", page);
         Assert.Contains(Log.Recent(), e => e.Source == "ciadpi" && e.Text.Contains("connect"));
@@ -50,7 +51,7 @@ public class ByeDpiTests
         Assert.False(SystemProxy.HasBackup);
 
         // Changed by another program meanwhile: left as it is.
-        Assert.Null(ByeDpi.Connect("-d1", 18081, ""));
+        Assert.Null(ByeDpi.Connect("-d1", port, ""));
         Exec.Run("reg.exe", $"add \"{Key}\" /v ProxyServer /t REG_SZ /d \"other:8080\" /f", 10000);
         ByeDpi.StopConnection();
         Assert.Contains("other:8080", Proxy());

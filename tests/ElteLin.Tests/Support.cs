@@ -61,16 +61,22 @@ public sealed class Stands : IDisposable
         Data = data ?? Path.Combine(Stubs, "github");
         Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + OriginalPath);
         Environment.SetEnvironmentVariable("BRITEREL_STUB_STATE", Path.Combine(Root.Dir, "stub-state.json"));
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         _github = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Stubs, "github.py")}\" {port} \"{Data}\""))!;
         Environment.SetEnvironmentVariable("BRITEREL_GITHUB", $"http://127.0.0.1:{port}");
         for (var i = 0; i < 100; i++)
             try { using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port); return; }
             catch { Thread.Sleep(100); }
         throw new InvalidOperationException("the GitHub stand-in did not start");
+    }
+
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     /// <summary>A data folder that serves only the given releases of the repo's stand-in data, so a test can add more later.</summary>
