@@ -231,9 +231,9 @@ public static class Session
             }
         }
         catch { }
-        var zap = Net.LatestAsync("upstream-one/zapret-discord-youtube");
-        var z2 = Net.LatestAsync("upstream-two/zapret2");
-        var bye = Net.LatestAsync("upstream-three/ByeDPIManager");
+        var zap = Net.LatestAsync(ZapretUpdater.Repo);
+        var z2 = Net.LatestAsync(Zapret2.Repo);
+        var bye = Net.LatestAsync(ByeDpi.Repo);
         await Task.WhenAll(zap, z2, bye);
         // A source that gave no answer keeps the previously known version instead of blanking it.
         var fresh = new Latest

@@ -42,7 +42,8 @@ public class StartupTests
         Assert.Equal(1080, Settings.Load().ByePort);
     }
 
-    [Fact]
+    // Pages built by other tests follow Lang.Changed on the UI thread.
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LangTranslatesKnownFormatsAndKeepsOthersRussian()
     {
         try

@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using ElteLin.Core;
-using ElteLin.Services;
 
 namespace ElteLin.Views;
 

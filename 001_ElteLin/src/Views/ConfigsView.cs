@@ -215,7 +215,7 @@ public sealed class ConfigsView : UserControl
         var unit = FromField();
         if (await Actions.RunAsync(unit.Args, unit.Title.Length > 0 ? unit.Title : Lang.T("конфигурация из поля"), unit.Dns))
         {
-            Actions.Remember(unit, decide: true);
+            Actions.Remember(unit, quiet: true);
             // The entry is looked up by key rather than by unit.Id, because FromField may have
             // made a fresh Guid that is not the id the cache holds for these parameters.
             _currentId = FindKey(unit)?.Id;
@@ -228,7 +228,7 @@ public sealed class ConfigsView : UserControl
         var unit = FromField();
         if (await Actions.InstallServiceAsync(unit.Args, unit.Title.Length > 0 ? unit.Title : Lang.T("конфигурация из поля")))
         {
-            Actions.Remember(unit, decide: true);
+            Actions.Remember(unit, quiet: true);
             _currentId = FindKey(unit)?.Id;
         }
     }
@@ -251,7 +251,7 @@ public sealed class ConfigsView : UserControl
         }
         // A Full result means the entry was not stored, so _currentId keeps its old value instead
         // of pointing at something that is not in the cache.
-        if (Actions.Remember(unit, decide: false) != AddResult.Full) _currentId = FindKey(unit)?.Id;
+        if (Actions.Remember(unit, quiet: false) != AddResult.Full) _currentId = FindKey(unit)?.Id;
     }
 
     private static ConfigUnit? FindKey(ConfigUnit unit) => Session.Library.Items.FirstOrDefault(i => ConfigLibrary.Key(i) == ConfigLibrary.Key(unit));

@@ -74,7 +74,7 @@ public static class Maintenance
         if (Session.Owner == null) return;
         if (!await Dialogs.Confirm(Session.Owner,
             "Служба zapret и драйвер WinDivert будут сняты. Автозапуск обхода пропадёт, пока вы не поставите службу снова.\n\nСнять?",
-            "СНЯТЬ СЛУЖБУ", strong: true)) return;
+            "СНЯТЬ СЛУЖБУ", danger: true)) return;
         await Actions.RemoveServiceAsync();
     }
 
@@ -89,7 +89,7 @@ public static class Maintenance
         if (Working() && Session.Owner != null
             && !await Dialogs.Confirm(Session.Owner,
             "Сейчас работает обход (winws.exe, winws2.exe или служба zapret): он остановится, потому что держит драйвер WinDivert.\n\nОстановить драйвер?",
-            "ОСТАНОВИТЬ", strong: false)) return;
+            "ОСТАНОВИТЬ", danger: false)) return;
         await Actions.StopDriverAsync();
     }
 
@@ -106,7 +106,7 @@ public static class Maintenance
             ? "Сейчас работает обход (winws.exe, winws2.exe или служба zapret): он остановится. Драйвер WinDivert будет остановлен и удалён из Windows; при следующем запуске обхода он поставится заново.\n\nУдалить драйвер?"
             : "Драйвер WinDivert будет остановлен и удалён из Windows; при следующем запуске обхода он поставится заново.\n\nУдалить драйвер?";
         if (!await Dialogs.Confirm(Session.Owner, text, "УДАЛИТЬ ДРАЙВЕР",
-            strong: true)) return;
+            danger: true)) return;
         await Actions.RemoveDriverAsync();
     }
 
@@ -153,7 +153,7 @@ public static class Maintenance
                 break;
         }
         // Declining here leaves everything in place: nothing is stopped before the confirmation.
-        if (!await Dialogs.Confirm(Session.Owner, text, title, strong: true)) return;
+        if (!await Dialogs.Confirm(Session.Owner, text, title, danger: true)) return;
         await Actions.UninstallAsync(engine);
     }
 }
