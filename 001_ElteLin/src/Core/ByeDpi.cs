@@ -18,7 +18,7 @@ public static class ByeDpi
     private static readonly Regex AllInOne = new(@"all.?in.?one.*\.zip$", RegexOptions.IgnoreCase);
     private static readonly Regex HasHost = new(@"(?<=^|\s)(-i|--ip\b)");
     private static readonly Regex HasPort = new(@"(?<=^|\s)(-p|--port\b)");
-    private static readonly Regex PortValue = new(@"(?<=^|\s)(?:-p\s*|--port[=\s]+)(\d+)");
+    internal static readonly Regex PortValue = new(@"(?<=^|\s)(?:-p\s*|--port[=\s]+)(\d+)");
 
     public static string Dir => Paths.Tools("ByeDPI");
     public static string Manager => Path.Combine(Dir, "ByeDPIManager.exe");
@@ -142,7 +142,7 @@ public static class ByeDpi
         SystemProxy.Restore();
     }
 
-    private static bool Answers(int port)
+    internal static bool Answers(int port)
     {
         for (var i = 0; i < 50; i++)
         {

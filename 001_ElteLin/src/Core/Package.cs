@@ -138,6 +138,13 @@ public sealed class Package
         };
     }
 
+    /// <summary>Keeps the game filter as service.bat does: the flag file says "all", "tcp" or "udp"; off removes it.</summary>
+    public void SetGameFilter(GameFilter filter)
+    {
+        if (!filter.Tcp && !filter.Udp) File.Delete(GameFilterFlag);
+        else SafeFile.WriteAllText(GameFilterFlag, filter.Tcp && filter.Udp ? "all" : filter.Tcp ? "tcp" : "udp");
+    }
+
     /// <summary>
     /// The variables strategies use. Folders end with a separator because strategies write
     /// "%BIN%file.bin".

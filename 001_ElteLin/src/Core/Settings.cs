@@ -43,6 +43,9 @@ public sealed class Settings
     /// <summary>Разобранный свой DNS; "" — не задан или не разобрался.</summary>
     public string DnsCustomNormal { get; set; } = "";
 
+    /// <summary>Сайты, на которых раздел СТРАТЕГИИ проверяет варианты.</summary>
+    public List<string> TuneSites { get; set; } = ["https://www.youtube.com/", "https://discord.com/", "https://www.instagram.com/"];
+
     /// <summary>Нет файла или он испорчен — настройки по умолчанию.</summary>
     public static Settings Load()
     {
