@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -11,6 +12,13 @@ public partial class App : Application
     private const double BaseFontSize = 13;
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    /// <summary>The resources are in: the main window can be built.</summary>
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) desktop.MainWindow = new MainWindow();
+        base.OnFrameworkInitializationCompleted();
+    }
 
     public static void SetTheme(string id)
     {

@@ -466,7 +466,7 @@ public sealed class MainWindow : Window
             /*the first list update waits 25 seconds after the window opens; shots and audits
             leave the machine's lists alone.*/
             if (DevShots.Dir is null && DevAudit.Dir is null) DispatcherTimer.RunOnce(() => Session.AutoUpdateListsAsync(), TimeSpan.FromSeconds(25));
-            if (Session.Settings.CheckOnStart) Session.CheckVersionsAsync();
+            if (Session.Settings.CheckOnStart) Session.CheckVersionsAsync(false);
             var sets = Session.Sets;
             if (DevShots.Dir is not null && sets.MySitesNew)
             {
@@ -518,7 +518,7 @@ public sealed class MainWindow : Window
     //icon and name of a tool button
     private static StackPanel NameRow(string icon, string text) => new() { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center, Children = { Ui.Icon(icon, 13, false), Ui.Label(text) } };
 
-    private static TextBlock Hint(string text) => new() { Text = text, HorizontalAlignment = HorizontalAlignment.Center }.Classed("hint");
+    private static TextBlock Hint(string text) => new TextBlock { Text = text, HorizontalAlignment = HorizontalAlignment.Center }.Classed("hint");
 
     /// <summary>one glyph per page selector</summary>
     private static string ToolIcon(string id) => id switch
