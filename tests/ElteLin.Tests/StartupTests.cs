@@ -25,6 +25,17 @@ public class StartupTests
     }
 
     [Fact]
+    public void LauncherWithoutTheAppShowsItsMessageAndExitsWith2()
+    {
+        using var root = new TempRoot();
+        File.Copy(Path.Combine(TempRoot.Repo, "out", "Start.exe"), Path.Combine(root.Dir, "Start.exe"));
+        // The message box waits for a person: xdotool finds it by its title and presses Enter.
+        const string person = "mono Start.exe & pid=$!; for i in $(seq 1 60); do sleep 0.3; w=$(xdotool search --name '^ElteLin$' | head -1); "
+            + "[ -n \"$w\" ] && break; done; [ -n \"$w\" ] || exit 9; sleep 1; xdotool windowfocus --sync $w key Return; wait $pid";
+        Assert.Equal(2, TempRoot.Run("xvfb-run", $"-a sh -c \"{person.Replace("\"", "\\\"")}\"", root.Dir).Code);
+    }
+
+    [Fact]
     public void SettingsSurviveSaveAndLoadAndBrokenFileGivesDefaults()
     {
         using var root = new TempRoot();
