@@ -75,6 +75,8 @@ public class ByeDpiTests
             Assert.Null(ByeDpi.ListProblem(mode));
         }
         Assert.Equal("-i 127.0.0.1 -p 1080 -d1", ByeDpi.BuildArguments("-d1", "127.0.0.1", 1080));
+        // Keys that only ciadpi on Linux has are left out.
+        Assert.Equal("-i 127.0.0.1 -p 1080 -d1 -s1", ByeDpi.BuildArguments("-D -d1 -w /run/x.pid -S -s1", "127.0.0.1", 1080));
         Assert.Equal("-p2000 -d1", ByeDpi.BuildArguments("-p2000 -d1", "0.0.0.0", 1080).Replace("-i 0.0.0.0 ", ""));
     }
 

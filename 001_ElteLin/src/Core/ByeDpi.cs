@@ -92,11 +92,25 @@ public static class ByeDpi
         catch (Exception e) { return new UpdateReport(false, Lang.F("ByeDPI Manager не установлен: {0}", e.Message)); }
     }
 
-    /// <summary>Добавляет адрес и порт, если их нет в параметрах.</summary>
+    /// <summary>
+    /// Добавляет адрес и порт, если их нет в параметрах, и убирает ключи, которые у ciadpi есть
+    /// только в Linux (окно параметров обещает это).
+    /// </summary>
     public static string BuildArguments(string args, string host, int port)
     {
+        var words = args.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).ToList();
+        foreach (var option in ByeDpiOptions.Find(null).Where(o => o.LinuxOnly))
+        {
+            var names = option.Usage.Split(' ', ',').Where(w => w.StartsWith('-')).ToArray();
+            var value = option.Usage.Contains('<');
+            for (var i = words.Count - 1; i >= 0; i--)
+                if (names.Contains(words[i])) words.RemoveRange(i, value && i + 1 < words.Count ? 2 : 1);
+                // A value may stick to its key: "-wfile", "--pidfile=file".
+                else if (value && names.Any(n => words[i].StartsWith(n.StartsWith("--") ? n + "=" : n))) words.RemoveAt(i);
+        }
+        args = string.Join(' ', words);
         var head = (HasHost.IsMatch(args) ? "" : "-i " + host + " ") + (HasPort.IsMatch(args) ? "" : "-p " + port + " ");
-        return (head + args.Trim()).Trim();
+        return (head + args).Trim();
     }
 
     /// <summary>Ограничивает стратегию доменами lists\hosts.txt ("hosts") или адресами lists\ipset.txt ("ipset").</summary>
