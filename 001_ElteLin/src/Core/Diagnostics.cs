@@ -39,8 +39,7 @@ public static class Diagnostics
                 Lang.T("Его оставил другой обход или прошлый запуск; чужая копия драйвера мешает winws."), "windivert"));
 
         // 0x1 — так reg query печатает включённый DWORD.
-        var proxy = Exec.Run("reg.exe", @"query ""HKCU\Software\Microsoft\Windows\CurrentVersion\Internet Settings"" /v ProxyEnable", 10000);
-        var proxyOn = proxy.Ok && Regex.IsMatch(proxy.All, @"ProxyEnable\s+REG_DWORD\s+0x0*1\b");
+        var proxyOn = SystemProxy.Read("ProxyEnable") == "0x1";
         checks.Add(!proxyOn ? new Check(Level.Ok, Lang.T("Системный прокси выключен"))
             : SystemProxy.HasBackup ? new Check(Level.Note, Lang.T("Системный прокси включён для ByeDPI"), Lang.T("Его поставила эта программа; при отключении ByeDPI он вернётся, как был."))
             : new Check(Level.Warn, Lang.T("Включён системный прокси"), Lang.T("Трафик браузера идёт через прокси, и обход может не действовать. Выключите прокси в параметрах Windows.")));

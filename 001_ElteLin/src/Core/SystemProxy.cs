@@ -51,7 +51,7 @@ public static class SystemProxy
     }
 
     /// <summary>Значение, как его печатает reg query ("0x1", "socks=…"); null — его нет.</summary>
-    private static string? Read(string name)
+    internal static string? Read(string name)
     {
         var result = Exec.Run("reg.exe", $"query \"{Key}\" /v {name}", 10000);
         var line = ValueLine.Match(result.All);
