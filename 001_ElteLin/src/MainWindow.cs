@@ -355,6 +355,10 @@ public sealed class MainWindow : Window
         {
             act.Classes.Add("act");
             act.Margin = new Thickness(0, 0, 0, 6);
+            // Opened at the pointer, the tooltip would cover the button and take its click; above
+            // it, without the default downward offset of 20, it leaves the button free.
+            ToolTip.SetPlacement(act, PlacementMode.Top);
+            ToolTip.SetVerticalOffset(act, -4);
         }
         _update.Classes.Add("update");
         _start.Classes.Add("run");

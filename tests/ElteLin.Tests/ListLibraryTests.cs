@@ -55,6 +55,9 @@ public class ListLibraryTests
         var sets = ListLibrary.Load();
         sets.Import("sites", "a.example\nb.example\n");
         sets.Import("nets", "10.0.0.0/8\n192.0.2.1\n");
+        // The panel redraws on Changed: by then the lists are written.
+        EngineListStatus? shown = null;
+        sets.Changed += () => shown = ListLibrary.StatusOf("zapret2", package);
 
         for (var run = 0; run < 2; run++)
         {
@@ -75,6 +78,7 @@ public class ListLibraryTests
         Assert.Single(ListLibrary.BlocksIn(Zapret2.IpsetFile));
         Assert.Equal("a.example\r\nb.example\r\n", File.ReadAllText(Path.Combine(ByeDpi.Lists, "hosts.txt")));
         Assert.Equal(new EngineListStatus(true, 2, 2), ListLibrary.StatusOf("zapret2", package));
+        Assert.Equal(new EngineListStatus(true, 2, 2), shown);
 
         // Outside the IPSet list mode winws ignores the addresses, and the panel says so.
         Assert.Null(package.SetIpset(IpsetMode.None));

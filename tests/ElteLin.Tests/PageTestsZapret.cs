@@ -96,6 +96,14 @@ public class PageTestsZapret
         Assert.False(chip.IsChecked);
         Assert.False(Zapret2.UsesIpset(File.ReadAllText(Zapret2.PresetFile)));
         Assert.Equal(saved, preset.Text);
+
+        // A typed last list profile without a line break is kept apart from the added ones, and kept.
+        var typed = saved.TrimEnd() + "\n--new --hostlist=\"%Z2%lists\\list-user.txt\" --lua-desync=multisplit:pos=2";
+        preset.Text = typed;
+        PageHost.Click(chip);
+        Assert.DoesNotContain("pos=2--new", preset.Text);
+        PageHost.Click(chip);
+        Assert.StartsWith(typed, preset.Text);
     }
 
     [AvaloniaFact]

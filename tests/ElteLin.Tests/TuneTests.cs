@@ -66,9 +66,16 @@ public class TuneTests
             Assert.Equal((2, 3), (cached.Ok, cached.Total));
             Assert.True(cached.AvgMs >= 0);
             Assert.NotNull(cached.Tested);
+
+            // With the zapret service running every candidate is refused, and the service's winws runs on.
+            Assert.Null(ZapretService.Install(strategy.Name, package.Winws, Package.Expand(edited.Args, package.Variables(package.ReadGameFilter()), out _)));
+            using var refused = await TuneAsync("zapret", "ok.html");
+            Assert.All(Rows(refused), r => Assert.StartsWith("Работает служба zapret", r.Detail));
+            Assert.True(Bypass.IsRunning("winws"));
         }
         finally
         {
+            ZapretService.Remove();
             Session.EditRequested -= Edit;
             Session.Settings.TuneSites = sites;
         }

@@ -80,7 +80,8 @@ public static class ByeDpiOptions
         if (string.IsNullOrWhiteSpace(query)) return All;
         var q = query.Trim();
         return All.Where(o => o.Usage.Contains(q, StringComparison.OrdinalIgnoreCase)
-                              || o.Text.Contains(q, StringComparison.OrdinalIgnoreCase));
+                              || o.Text.Contains(q, StringComparison.OrdinalIgnoreCase)
+                              || Lang.T(o.Text).Contains(q, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Appends the option's template to the argument text, separated by one space.</summary>

@@ -21,6 +21,7 @@ public static class Cli
             exitCode = 2;
             return true;
         }
+        Lang.Set(Session.Settings.LanguageInUse);
         // A failed step is logged as an error, whatever the state the tool is left in.
         var failed = false;
         Log.Line += (time, level, text) =>

@@ -50,11 +50,13 @@ public static class Lang
     public static string F(string format, params object?[] args) =>
         string.Format(CultureInfo.CurrentCulture, T(format), args);
 
-    /// <summary>Этот TextBlock переводится и при следующих сменах языка.</summary>
+    /// <summary>Этот TextBlock переводится и при следующих сменах языка, и всякий раз, когда код меняет его текст.</summary>
     public static void Follow(TextBlock text)
     {
         lock (Followed) Followed.Add(new WeakReference<TextBlock>(text));
         Translate(text, TextBlock.TextProperty);
+        // The code sets such a text again later (page hints, dialog messages): each new text is translated too.
+        text.PropertyChanged += (_, e) => { if (e.Property == TextBlock.TextProperty) Translate(text, TextBlock.TextProperty); };
     }
 
     /// <summary>Переводит все тексты дерева: надписи, кнопки, подсказки, заголовки.</summary>

@@ -375,6 +375,8 @@ public sealed class ListLibrary
             }
             if (target) result.Add(new EngineApplied(engine, new WriteReport(domains.Count, ipsWritten, note)));
         }
+        // As Save does: the panel's per-tool figures are read again once the lists are written.
+        Changed?.Invoke();
         return result;
     }
 

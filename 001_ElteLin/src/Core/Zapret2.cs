@@ -131,6 +131,8 @@ public static class Zapret2
                 m => "--ipset=" + m.Groups[1].Value + @"%Z2%lists\ipset-user.txt" + m.Groups[1].Value));
         }
 
+        // A last statement without a line break would be glued to the "--new" that follows it.
+        if (!char.IsWhiteSpace(stmts[at][^1])) stmts[at] += "\n";
         stmts.InsertRange(at + 1, ips);
         return string.Join("--new", stmts);
     }

@@ -32,7 +32,7 @@ public sealed class TuneView : UserControl
     public TuneView()
     {
         _start = Ui.Btn("ПОДОБРАТЬ", () => _ = TuneAsync(), "run",
-            "Запускает DPI-инструмент с каждым вариантом по очереди и открывает с ним тестовые сайты. Его работающий обход на это время останавливается; СТОП внизу прерывает подбор.");
+            "Запускает DPI-инструмент с каждым вариантом по очереди и открывает с ним тестовые сайты. Его работающий обход останавливается и после подбора остаётся выключенным; СТОП внизу прерывает подбор.");
         var card = Ui.Card("ПОДБОР", Ui.VStack(8, _caption, _count, Ui.Wrap(_start), _rows),
             "Лучшие — сверху: больше ответивших сайтов, затем меньше среднее время. ПРИМЕНИТЬ переносит вариант в DPI-инструмент: для Zapret — в кэш и поле CONFIGS, для zapret2 — в пресет, для ByeDPI — в параметры подключения.");
         Content = new ScrollViewer
@@ -85,10 +85,11 @@ public sealed class TuneView : UserControl
 
     private static async Task<Row> TryAsync(ITuneEngine engine, Candidate candidate, List<string> sites, CancellationToken cancel)
     {
+        // A refused start stops nothing: the running engine (the zapret service's winws) is not this tuning's.
+        var (error, proxy) = await engine.StartAsync(candidate, cancel);
+        if (error.Length > 0) return new Row(candidate, 0, sites.Count, 0, error, DateTime.Now);
         try
         {
-            var (error, proxy) = await engine.StartAsync(candidate, cancel);
-            if (error.Length > 0) return new Row(candidate, 0, sites.Count, 0, error, DateTime.Now);
             await Task.Delay(engine.SettleMs, cancel);
             if (engine.Failure() is { Length: > 0 } failure) return new Row(candidate, 0, sites.Count, 0, failure, DateTime.Now);
             using var http = new HttpClient(new SocketsHttpHandler { Proxy = proxy, UseProxy = proxy is not null }) { Timeout = TimeSpan.FromSeconds(8) };
