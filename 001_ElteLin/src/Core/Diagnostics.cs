@@ -34,7 +34,7 @@ public static class Diagnostics
                 Lang.T("Они перехватывают тот же трафик и держат WinDivert: zapret рядом с ними не работает."), "bypasses"));
 
         var loaded = Bypass.Drivers.Where(d => Bypass.DriverState(d) == "RUNNING").ToList();
-        if (loaded.Count > 0 && !BypassRunning())
+        if (loaded.Count > 0 && !Bypass.HoldsDriver())
             checks.Add(new Check(Level.Warn, Lang.F("Драйвер {0} загружен, а обход не запущен", string.Join(", ", loaded)),
                 Lang.T("Его оставил другой обход или прошлый запуск; чужая копия драйвера мешает winws."), "windivert"));
 
@@ -71,7 +71,7 @@ public static class Diagnostics
     /// <summary>Снимает WinDivert, оставшийся без обхода; работающий обход не трогает.</summary>
     public static void ReleaseWinDivert()
     {
-        if (BypassRunning()) return;
+        if (Bypass.HoldsDriver()) return;
         if (Driver.Remove() is { } error) Log.Warn(error);
     }
 
@@ -107,9 +107,6 @@ public static class Diagnostics
         if (deleted > 0) Log.Ok(Lang.F("Кэш Discord очищен: папок {0}", deleted));
         return deleted;
     }
-
-    private static bool BypassRunning() => Bypass.IsRunning("winws") || Bypass.IsRunning("winws2")
-        || ZapretService.State() is "RUNNING" or "START_PENDING";
 
     private static bool TcpTimestampsOff() => TimestampsOff.IsMatch(Exec.Run("netsh.exe", "interface tcp show global", 10000).All);
 
