@@ -328,6 +328,9 @@ public sealed class MainWindow : Window
             var zapretOnly = ZapretOnly.Contains(tid);
             ToolTip.SetTip(button, p.Tip + (zapretOnly ? "\nТолько для Zapret: на ZAPRET 2 и BYEDPI кнопка серая." : "") + "\nЕщё раз — вернуться к приложению.");
             if (zapretOnly) ToolTip.SetShowOnDisabled(button, true);
+            // Above the button, as for UPDATE and START, so the tooltip does not take the click.
+            ToolTip.SetPlacement(button, PlacementMode.Top);
+            ToolTip.SetVerticalOffset(button, -4);
             button.Click += (_, _) => GoTool(tid);
             _toolSwitches[tid] = button;
             toolset.Children.Add(button);

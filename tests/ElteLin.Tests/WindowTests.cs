@@ -69,14 +69,17 @@ public class WindowTests
         using var root = new TempRoot();
         var window = Open();
         bool Shows(string text) => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
+        string Tips() => string.Concat(new[] { "ZAPRET 2", "ABOUT", "DIAGNOSTICS" }.Select(n => ToolTip.GetTip(Named<ToggleButton>(window, n))));
         window.ApplyLanguage("ru");
         Assert.True(Shows("СТРАТЕГИИ"));
         PageHost.Click(window.GetLogicalDescendants().OfType<ToggleButton>().First(c => PageHost.Label(c) == "EN"));
         Assert.Equal("en", Lang.Code);
         Assert.False(Shows("СТРАТЕГИИ"));
         Assert.True(Shows("STRATEGIES"));
+        Assert.DoesNotMatch("[а-яё]", Tips());
         PageHost.Click(window.GetLogicalDescendants().OfType<ToggleButton>().First(c => PageHost.Label(c) == "RU"));
         Assert.True(Shows("СТРАТЕГИИ"));
+        Assert.Contains("Ещё раз — вернуться к приложению.", Tips());
         window.Close();
     }
 

@@ -44,8 +44,11 @@ public static class Lang
         Changed?.Invoke();
     }
 
+    /// <summary>Текст из нескольких строк без записи целиком переводится по строкам.</summary>
     public static string T(string text) =>
-        Code == "en" && text.Length > 0 && English.Value.TryGetValue(text, out var english) ? english : text;
+        Code != "en" || text.Length == 0 ? text
+        : English.Value.TryGetValue(text, out var english) ? english
+        : text.Contains('\n') ? string.Join("\n", text.Split('\n').Select(T)) : text;
 
     public static string F(string format, params object?[] args) =>
         string.Format(CultureInfo.CurrentCulture, T(format), args);
