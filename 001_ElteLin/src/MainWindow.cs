@@ -328,9 +328,6 @@ public sealed class MainWindow : Window
             var zapretOnly = ZapretOnly.Contains(tid);
             ToolTip.SetTip(button, p.Tip + (zapretOnly ? "\nТолько для Zapret: на ZAPRET 2 и BYEDPI кнопка серая." : "") + "\nЕщё раз — вернуться к приложению.");
             if (zapretOnly) ToolTip.SetShowOnDisabled(button, true);
-            // Above the button, as for UPDATE and START, so the tooltip does not take the click.
-            ToolTip.SetPlacement(button, PlacementMode.Top);
-            ToolTip.SetVerticalOffset(button, -4);
             button.Click += (_, _) => GoTool(tid);
             _toolSwitches[tid] = button;
             toolset.Children.Add(button);
@@ -358,10 +355,6 @@ public sealed class MainWindow : Window
         {
             act.Classes.Add("act");
             act.Margin = new Thickness(0, 0, 0, 6);
-            // Opened at the pointer, the tooltip would cover the button and take its click; above
-            // it, without the default downward offset of 20, it leaves the button free.
-            ToolTip.SetPlacement(act, PlacementMode.Top);
-            ToolTip.SetVerticalOffset(act, -4);
         }
         _update.Classes.Add("update");
         _start.Classes.Add("run");
