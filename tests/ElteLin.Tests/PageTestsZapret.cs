@@ -78,7 +78,7 @@ public class PageTestsZapret
         await PageHost.Until(() => Log.Recent().Any(e => e.Source == "winws2" && e.Text.Contains("arguments:") && e.Text.Contains("repeats=7")));
         Assert.True(Bypass.IsRunning("winws2"));
         var disconnect = page.Find<Button>("ОТКЛЮЧИТЬ");
-        await PageHost.Until(() => disconnect.IsEnabled);
+        await PageHost.Until(() => !Session.Busy && disconnect.IsEnabled);
         PageHost.Click(disconnect);
         await PageHost.Until(() => page.Notices.Any(n => n.Text == "zapret2 остановлен"));
         Assert.False(Bypass.IsRunning("winws2"));
