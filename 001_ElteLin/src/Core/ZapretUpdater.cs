@@ -91,6 +91,7 @@ public static class ZapretUpdater
             var fresh2 = Path.Combine(Path.GetDirectoryName(dir)!, Path.GetFileName(dir) + ".new");
             if (Directory.Exists(fresh2)) Directory.Delete(fresh2, true);
             Directory.Move(root, fresh2);
+            kept?.Restore(new Package(fresh2));
             var planned = RegisterPendingReplace(dir, fresh2);
             Log.Ok(Lang.F("Запланировано файлов: {0}", planned));
             return new UpdateReport(true, "Готово к перезагрузке. Перезагрузитесь, когда будет удобно.", version, true, false);

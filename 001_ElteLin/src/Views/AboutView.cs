@@ -187,9 +187,9 @@ public sealed class AboutView : UserControl
     {
         try
         {
-            return new Avalonia.Media.Imaging.Bitmap(
-                Avalonia.Platform.AssetLoader.Open(
-                    new Uri("avares://ElteLin/Assets/brand/" + name)));
+            using var stream = Avalonia.Platform.AssetLoader.Open(
+                new Uri("avares://ElteLin/Assets/brand/" + name));
+            return new Avalonia.Media.Imaging.Bitmap(stream);
         }
         catch
         {

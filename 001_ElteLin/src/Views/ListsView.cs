@@ -283,7 +283,6 @@ public sealed class ListsView : UserControl
             return;
         var err = Hosts.Remove();
         Session.Notify(err ?? Qs.T("Блок убран из hosts."), err == null ? Level.Ok : Level.Warn);
-        // No recheck is done here, so the status text keeps the result of the last check.
-        UpdateHostsButtons();
+        await CheckHostsAsync();
     }
 }

@@ -256,16 +256,18 @@ namespace ElteLin.Views
         }
 
         /// <summary>Сохраняет пресет в config\zapret2\preset.txt. quiet — без сообщения (как при подключении).</summary>
-        private void SavePreset(bool quiet = false)
+        private bool SavePreset(bool quiet = false)
         {
             try
             {
                 Zapret2.SavePreset(_preset.Text ?? "");
                 if (!quiet) Session.Notify(Lang.T("Пресет сохранён"), Level.Ok);
+                return true;
             }
             catch (Exception ex)
             {
                 Session.Notify(ex.Message, Level.Bad);
+                return false;
             }
         }
 
@@ -302,7 +304,7 @@ namespace ElteLin.Views
             _preset.Text = updated;
             // The preset is saved before the lists are ensured, so the files match what is on
             // disk. Session.Changed lets other views pick up the new preset.
-            SavePreset(quiet: true);
+            if (!SavePreset(quiet: true)) return;
             Zapret2.EnsureLists(updated);
             Session.Notify(Zapret2.UsesIpset(updated)
                     ? "Профили для адресов добавлены в пресет и сохранены." : "Профили для адресов убраны из пресета.",
