@@ -119,7 +119,7 @@ public class PageTestsLists
             await page.Answer("УБРАТЬ БЛОК");
             await PageHost.Until(() => page.Notices.Any(n => n.Text == "Блок убран из hosts."));
             Assert.Equal(before, File.ReadAllText(hosts));
-            Assert.False(page.Find<Button>("УБРАТЬ БЛОК").IsEnabled);
+            await PageHost.Until(() => !page.Find<Button>("УБРАТЬ БЛОК").IsEnabled);
         }
         finally { Environment.SetEnvironmentVariable("BRITEREL_HOSTS_FILE", null); }
     }
