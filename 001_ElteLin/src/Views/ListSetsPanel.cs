@@ -487,7 +487,7 @@ public sealed class ListSetsPanel
             // Переключаем в памяти и записываем списки одним проходом: включённый
             // набор при каждом выключении перезаписал бы файлы опять.
             foreach (var set in Sets.Items.Where(i => i.Enabled).ToList()) Sets.SetEnabled(set, false);
-            Session.Sets.ApplyAll(Session.Package, Session.Settings.ListsTargets, Session.Settings.ByeListMode);
+            Sets.ApplyAll(Session.Package, Session.Settings.ListsTargets, Session.Settings.ByeListMode);
             Session.Notify("Записанное убрано из списков DPI-инструментов, наборы выключены.", Level.Ok);
         }
         catch (Exception ex) { Session.Notify(ex.Message, Level.Bad); }
