@@ -43,6 +43,32 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task ZapretUpdateStagedForRebootKeepsTheIpsetListAndUpdateCheck()
+    {
+        var data = Directory.CreateTempSubdirectory("eltelin-data-").FullName;
+        using var stands = new Stands(Stands.DataWith(data, Zapret + "/1.8.5"));
+        var package = Installed();
+        File.WriteAllText(Path.Combine(package.Lists, "ipset-all.txt"), "198.51.100.0/24\r\n");
+        package.FlowsealChecksUpdates = true;
+        Exec.Sc("create WinDivert binPath= WinDivert64.sys type= kernel", 10000);
+        Exec.Sc("start WinDivert", 10000);
+        // Windows keeps the driver in memory while a program still holds it: sc cannot stop it.
+        var sc = Path.Combine(stands.Root.Dir, "held", "sc.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(sc)!);
+        File.WriteAllText(sc, $"#!/bin/sh\n[ \"$1\" = stop ] && {{ echo '[SC] ControlService FAILED 1051:'; exit 1; }}\nexec '{Path.Combine(Stands.Stubs, "sc.exe")}' \"$@\"\n");
+        File.SetUnixFileMode(sc, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(sc) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+
+        Stands.AddRelease(data, Zapret + "/1.9.0");
+        // The replacement is then scheduled in Windows' registry, which this machine has not.
+        await Assert.ThrowsAnyAsync<Exception>(() => ZapretUpdater.RunAsync(package, false, null, CancellationToken.None));
+        var staged = new Package(package.Dir + ".new");
+        Assert.Equal("1.9.0", staged.Version());
+        Assert.Equal("198.51.100.0/24\r\n", File.ReadAllText(Path.Combine(staged.Lists, "ipset-all.txt")));
+        Assert.True(staged.FlowsealChecksUpdates);
+    }
+
+    [Fact]
     public async Task Zapret2InstallsStartsWithItsPresetAndStops()
     {
         using var stands = new Stands();
