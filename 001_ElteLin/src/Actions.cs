@@ -188,7 +188,7 @@ public static class Actions
     /// </summary>
     public static Func<string>? Zapret2Preset { get; set; }
     public static Func<(string Args, int Port)>? ByeStrategy { get; set; }
-    public static Action<string>? PutZapret2Preset { get; set; }
+    public static Func<string, bool>? PutZapret2Preset { get; set; }
     public static Action<string>? PutByeArgs { get; set; }
 
     public static EngineState StateOf(string engine)

@@ -139,7 +139,7 @@ public sealed class TuneView : UserControl
         {
             case "zapret2":
                 if (Actions.PutZapret2Preset is null) return;
-                Actions.PutZapret2Preset(r.Candidate.Args);
+                if (!Actions.PutZapret2Preset(r.Candidate.Args)) return;
                 Session.Notify(Lang.F("Пресет zapret2 сохранён со стратегией «{0}»", r.Candidate.Title), Level.Ok);
                 break;
             case "byedpi":

@@ -178,7 +178,13 @@ namespace ElteLin.Views
             // this view. Putting a preset saves it quietly and then makes sure the lists it refers
             // to exist.
             Actions.Zapret2Preset = () => _preset.Text ?? "";
-            Actions.PutZapret2Preset = text => { _preset.Text = text; SavePreset(quiet: true); Zapret2.EnsureLists(text); };
+            Actions.PutZapret2Preset = text =>
+            {
+                _preset.Text = text;
+                if (!SavePreset(quiet: true)) return false;
+                Zapret2.EnsureLists(text);
+                return true;
+            };
             LoadList();
             Session.Refresh += () =>
             {
