@@ -2,8 +2,8 @@
 # Builds Start.exe into out/ and the app into out/App/, then runs the tests.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build 002_part/Start.csproj -c Release -o out
-dotnet build 001_ElteLin/ElteLin.csproj -c Release -o out/App
+dotnet build Start/Start.csproj -c Release -o out
+dotnet build ElteLin/ElteLin.csproj -c Release -o out/App
 # ABOUT's buttons and F1 open these beside Start.exe.
 cp LICENSE NOTICE README.md out/
 dotnet test tests/ElteLin.Tests -c Release "$@"
