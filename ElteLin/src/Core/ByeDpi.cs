@@ -102,11 +102,11 @@ public static class ByeDpi
         foreach (var option in ByeDpiOptions.Find(null).Where(o => o.LinuxOnly))
         {
             var names = option.Usage.Split(' ', ',').Where(w => w.StartsWith('-')).ToArray();
-            var value = option.Usage.Contains('<');
+            var takesValue = option.Usage.Contains('<');
             for (var i = words.Count - 1; i >= 0; i--)
-                if (names.Contains(words[i])) words.RemoveRange(i, value && i + 1 < words.Count ? 2 : 1);
+                if (names.Contains(words[i])) words.RemoveRange(i, takesValue && i + 1 < words.Count ? 2 : 1);
                 // A value may stick to its key: "-wfile", "--pidfile=file".
-                else if (value && names.Any(n => words[i].StartsWith(n.StartsWith("--") ? n + "=" : n))) words.RemoveAt(i);
+                else if (takesValue && names.Any(n => words[i].StartsWith(n.StartsWith("--") ? n + "=" : n))) words.RemoveAt(i);
         }
         args = string.Join(' ', words);
         var head = (HasHost.IsMatch(args) ? "" : "-i " + host + " ") + (HasPort.IsMatch(args) ? "" : "-p " + port + " ");

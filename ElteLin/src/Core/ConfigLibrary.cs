@@ -33,7 +33,7 @@ public sealed class ConfigUnit
 /// </summary>
 public sealed class ConfigLibrary
 {
-    private const int Capacity = 200;
+    public const int Capacity = 200;
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static string File => Path.Combine(Paths.Config, "configs.json");
 

@@ -7,10 +7,10 @@ public static class Driver
     public static string State() => Bypass.Drivers.Select(Bypass.DriverState).FirstOrDefault(s => s != "") ?? "";
 
     /// <summary>Останавливает обходы, затем драйвер; null — готово, иначе почему нет.</summary>
-    public static string? Stop() => Release() ?? Each(false);
+    public static string? Stop() => Release() ?? StopDrivers(false);
 
     /// <summary>Останавливает обходы, затем останавливает и удаляет драйвер; null — готово, иначе почему нет.</summary>
-    public static string? Remove() => Release() ?? Each(true);
+    public static string? Remove() => Release() ?? StopDrivers(true);
 
     /// <summary>winws, winws2 и служба zapret держат драйвер открытым: пока они работают, его не остановить.</summary>
     private static string? Release()
@@ -20,7 +20,7 @@ public static class Driver
         return ZapretService.State() is "RUNNING" or "START_PENDING" ? ZapretService.Stop() : null;
     }
 
-    private static string? Each(bool delete)
+    private static string? StopDrivers(bool delete)
     {
         foreach (var d in Bypass.Drivers)
         {

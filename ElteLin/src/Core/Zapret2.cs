@@ -143,8 +143,7 @@ public static class Zapret2
         if (!UsesIpset(preset)) return preset;
         // Drops every statement that mentions ipset-user.txt, including one the user wrote, not
         // only the ones AddIpsetProfiles added.
-        var stmts = NewMark.Split(preset).Where(p => !p.Contains("ipset-user.txt", StringComparison.OrdinalIgnoreCase)).ToList();
-        return string.Join("--new", stmts);
+        return string.Join("--new", NewMark.Split(preset).Where(p => !p.Contains("ipset-user.txt", StringComparison.OrdinalIgnoreCase)));
     }
 
     /// <summary>The ipset file has to exist before winws2 starts</summary>
@@ -173,24 +172,24 @@ public static class Zapret2
     /// <summary>Every quoted absolute path the preset names has to exist</summary>
     public static List<string> Problems(string expanded)
     {
-        var data = new List<string>();
-        if (!Installed) { data.Add("zapret2 не установлен."); return data; }
+        var problems = new List<string>();
+        if (!Installed) { problems.Add("zapret2 не установлен."); return problems; }
 
         // Only quoted absolute paths with a drive letter are checked, with or without the leading
         // @. A relative or unquoted path is not checked.
         foreach (Match m in Regex.Matches(expanded, @"@?""([A-Za-z]:\\[^""]*)"""))
         {
             string file = m.Groups[1].Value;
-            if (!File.Exists(file)) data.Add(Lang.F("Нет файла: {0}", file));
+            if (!File.Exists(file)) problems.Add(Lang.F("Нет файла: {0}", file));
         }
         // The same file may be named more than once, and each is reported only once.
-        return data.Distinct().ToList();
+        return problems.Distinct().ToList();
     }
 
     public static async Task<(Release Release, ReleaseAsset Asset)?> FindLatestAsync(CancellationToken cancel)
     {
         Release? release = await Net.LatestAsync(Repo, cancel);
-        ReleaseAsset? asset = release?.Assets.FirstOrDefault(a => System.Text.RegularExpressions.Regex.IsMatch(a.Name, "^zapret2-v[\\d.]+\\.zip$", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
+        ReleaseAsset? asset = release?.Assets.FirstOrDefault(a => Regex.IsMatch(a.Name, "^zapret2-v[\\d.]+\\.zip$", RegexOptions.IgnoreCase));
         return release is null || asset is null ? null : (release, asset);
     }
 
@@ -231,8 +230,8 @@ public static class Zapret2
             List<(ZipArchiveEntry Entry, string Name)> entries;
             using (var zip = ZipFile.OpenRead(archive))
             {
-                string? modify = SafeZip.Check(zip);
-                if (modify != null) return new UpdateReport(false, modify);
+                string? problem = SafeZip.Check(zip);
+                if (problem != null) return new UpdateReport(false, problem);
                 // Entries that Clean rejects (null) and folder entries (ending in '/') are dropped
                 // before any mapping.
                 entries = zip.Entries.Select(e => (e, SafeZip.Clean(e.FullName, out _) ?? ""))
@@ -278,15 +277,15 @@ public static class Zapret2
                 if (!File.Exists(Path.Combine(install, Path.GetFileName(Exe))))
                     return new UpdateReport(false, "В архиве нет binaries\\windows-x86_64\\winws2.exe.");
 
-                var would = Directory.EnumerateFiles(install, "*", SearchOption.AllDirectories).ToList();
+                var staged = Directory.EnumerateFiles(install, "*", SearchOption.AllDirectories).ToList();
                 swap = new Swap(Path.Combine(stage, "old"));
 
                 // Clear these whole, a later version can drop a fake file or a filter, leaving the folder half old
                 foreach (string folder in new[] { "lua", "files", "windivert.filter" }) swap.Aside(Path.Combine(Dir, folder));
                 // Every file about to be replaced is set aside first, so Failure can put the old
                 // set back.
-                foreach (string path in would) swap.Aside(Path.Combine(Dir, Path.GetRelativePath(install, path)));
-                foreach (string path in would) swap.Place(path, Path.Combine(Dir, Path.GetRelativePath(install, path)));
+                foreach (string path in staged) swap.Aside(Path.Combine(Dir, Path.GetRelativePath(install, path)));
+                foreach (string path in staged) swap.Place(path, Path.Combine(Dir, Path.GetRelativePath(install, path)));
 
                 Directory.CreateDirectory(Path.GetDirectoryName(ListFile)!);
                 // The user's domain list is kept across updates. It is only written when it is
@@ -295,7 +294,7 @@ public static class Zapret2
 
                 try { Directory.Delete(stage, true); } catch { }
                 // One is taken off the count for version.txt, which is not part of the archive.
-                Log.Ok(Lang.F("zapret2 {0}: файлов {1}", version, would.Count - 1));
+                Log.Ok(Lang.F("zapret2 {0}: файлов {1}", version, staged.Count - 1));
                 return new UpdateReport(true, Lang.F("zapret2 установлен: {0}", version), version);
             }
         }
@@ -318,9 +317,9 @@ public static class Zapret2
             return "Уже работает winws.exe (Zapret). Два обхода сразу мешают друг другу: остановите один из них.";
         EnsureLists(preset);
         string expanded = Expand(preset);
-        List<string> data = Problems(expanded);
+        List<string> problems = Problems(expanded);
         // Only the first problem is reported. Start runs only with an empty list.
-        return data.Count > 0 ? data[0] : Bypass.Start(Engine, Exe, expanded, Dir, "zapret2");
+        return problems.Count > 0 ? problems[0] : Bypass.Start(Engine, Exe, expanded, Dir, "zapret2");
     }
 }
 
@@ -419,7 +418,7 @@ public static class Zapret2Strategies
             // are joined with one space.
             string separator = pad.Trim().Length == 0 ? "\n" + pad : " ";
 
-            var out_ = new StringBuilder(block);
+            var edited = new StringBuilder(block);
 
             // Remove all old entries but the first, from the end so the earlier positions stay valid
             for (int i = old.Count - 1; i >= 1; i--)
@@ -431,14 +430,14 @@ public static class Zapret2Strategies
                 string rest = nl < 0 ? block[(m.Index + m.Length)..] : block[(m.Index + m.Length)..nl];
 
                 // An entry alone on its line goes with the line, otherwise with the space before it
-                if (at >= 0 && gap.Trim().Length == 0 && rest.Trim().Length == 0) out_.Remove(at, m.Index + m.Length - at);
-                else out_.Remove(m.Index > 0 && char.IsWhiteSpace(block[m.Index - 1]) ? m.Index - 1 : m.Index,
+                if (at >= 0 && gap.Trim().Length == 0 && rest.Trim().Length == 0) edited.Remove(at, m.Index + m.Length - at);
+                else edited.Remove(m.Index > 0 && char.IsWhiteSpace(block[m.Index - 1]) ? m.Index - 1 : m.Index,
                                  m.Index + m.Length - (m.Index > 0 && char.IsWhiteSpace(block[m.Index - 1]) ? m.Index - 1 : m.Index));
             }
             // The first old entry is kept until last, so its position is still the one found in
             // block when the new entries go in there.
-            out_.Remove(first.Index, first.Length).Insert(first.Index, string.Join(separator, entries));
-            fresh = out_.ToString();
+            edited.Remove(first.Index, first.Length).Insert(first.Index, string.Join(separator, entries));
+            fresh = edited.ToString();
         }
         return preset[..start] + fresh + preset[end..];
     }

@@ -80,19 +80,19 @@ public static class ZapretUpdater
         var removedService = Stop();
         cancel.ThrowIfCancellationRequested();
 
-        var mine = new Package(dir);
-        var kept = fresh ? null : new Kept(mine);
+        var installed = new Package(dir);
+        var kept = fresh ? null : new Kept(installed);
         if (!fresh) CopyUserFiles(dir, root);
 
         // драйвер ещё стоит в памяти - трогать рабочую папку нельзя
         if (Drivers.Any(d => { var s = Bypass.DriverState(d); return s == "RUNNING" || s == "STOP_PENDING"; }))
         {
             Log.Warn(Lang.F("Драйвер остался в памяти - Windows отпустит его только после перезагрузки. Готовлю замену к следующей загрузке."));
-            var fresh2 = Path.Combine(Path.GetDirectoryName(dir)!, Path.GetFileName(dir) + ".new");
-            if (Directory.Exists(fresh2)) Directory.Delete(fresh2, true);
-            Directory.Move(root, fresh2);
-            kept?.Restore(new Package(fresh2));
-            var planned = RegisterPendingReplace(dir, fresh2);
+            var replacement = Path.Combine(Path.GetDirectoryName(dir)!, Path.GetFileName(dir) + ".new");
+            if (Directory.Exists(replacement)) Directory.Delete(replacement, true);
+            Directory.Move(root, replacement);
+            kept?.Restore(new Package(replacement));
+            var planned = RegisterPendingReplace(dir, replacement);
             Log.Ok(Lang.F("Запланировано файлов: {0}", planned));
             return new UpdateReport(true, "Готово к перезагрузке. Перезагрузитесь, когда будет удобно.", version, true, false);
         }
@@ -272,13 +272,13 @@ public static class ZapretUpdater
     /// Свой список и настройка интернет-проверки - они не приходят с архивом.
     sealed class Kept
     {
-        readonly bool _check;
+        readonly bool _checksUpdates;
         readonly IpsetMode _ipset;
         readonly string? _ipsetText;
 
         public Kept(Package old)
         {
-            _check = old.FlowsealChecksUpdates;
+            _checksUpdates = old.FlowsealChecksUpdates;
             _ipset = old.ReadIpset();
             try
             {
@@ -290,7 +290,7 @@ public static class ZapretUpdater
 
         public void Restore(Package now)
         {
-            try { now.FlowsealChecksUpdates = _check; } catch { }
+            try { now.FlowsealChecksUpdates = _checksUpdates; } catch { }
             try
             {
                 if (_ipset == IpsetMode.Loaded && _ipsetText != null)
