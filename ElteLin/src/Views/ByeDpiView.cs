@@ -119,12 +119,12 @@ public sealed class ByeDpiView : UserControl
         };
         Ui.Tip(_listNote, "Файлы лежат в Tools\\ByeDPI\\lists и пишутся из наборов раздела LISTS (DPI-инструмент BYEDPI должен быть включён там). ciadpi читает слова через пробел и перевод строки, комментариев у него нет, поэтому файлы только из записей.");
 
-        var argsRow = Ui.Text("Параметры:", "caption");
-        argsRow.VerticalAlignment = VerticalAlignment.Top;
-        argsRow.Margin = new Thickness(0, 6, 8, 0);
+        var argsLabel = Ui.Text("Параметры:", "caption");
+        argsLabel.VerticalAlignment = VerticalAlignment.Top;
+        argsLabel.Margin = new Thickness(0, 6, 8, 0);
         var argsBlock = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         Grid.SetColumn(_args, 1);
-        argsBlock.Children.Add(argsRow);
+        argsBlock.Children.Add(argsLabel);
         argsBlock.Children.Add(_args);
 
         var conn = Ui.Card("ПОДКЛЮЧЕНИЕ", Ui.VStack(8,
@@ -168,12 +168,11 @@ public sealed class ByeDpiView : UserControl
         // false.
         LoadManager(false);
 
-        var scroll = new ScrollViewer
+        Content = new ScrollViewer
         {
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             Content = new StackPanel { Margin = new Thickness(14, 12, 18, 14), Spacing = 12, Children = { status, conn, managerCard } }
         };
-        Content = scroll;
         _managerCard = managerCard;
 
         // Any port outside 1..65535, or text that isn't a number, falls back to the saved port.
@@ -250,17 +249,17 @@ public sealed class ByeDpiView : UserControl
                 ? (version.Length > 0 ? version : "?")
                 : Lang.T("не установлен");
             var latest = Session.Versions.ByeDpi;
-            var cmp = Session.Newer(version, latest);
+            var newer = Session.Newer(version, latest);
             _latest.Text = latest.Length == 0 ? Lang.T("на GitHub: неизвестно") : Lang.F("на GitHub: {0}", latest);
             // Session.Newer gives true when a newer release exists, false when not, and null when
             // the versions can't be compared. The dot is UpdateInk when not installed or outdated,
             // Run when up to date, and CrumbInk when unknown.
-            Ui.SetDot(_latestDot, installed && cmp != true ? (cmp == false ? "Run" : "CrumbInk") : "UpdateInk");
+            Ui.SetDot(_latestDot, installed && newer != true ? (newer == false ? "Run" : "CrumbInk") : "UpdateInk");
             // The label follows the same comparison: install when missing, update when newer,
             // otherwise reinstall (styled "warn").
-            Ui.SetLabel(_install, Lang.T(!installed ? "УСТАНОВИТЬ" : cmp == true ? "ОБНОВИТЬ" : "ПЕРЕУСТАНОВИТЬ"));
-            Ui.SetClass(_install, "run", !installed || cmp == true);
-            Ui.SetClass(_install, "warn", installed && cmp != true);
+            Ui.SetLabel(_install, Lang.T(!installed ? "УСТАНОВИТЬ" : newer == true ? "ОБНОВИТЬ" : "ПЕРЕУСТАНОВИТЬ"));
+            Ui.SetClass(_install, "run", !installed || newer == true);
+            Ui.SetClass(_install, "warn", installed && newer != true);
             _manager.IsEnabled = manager;
             // Manager settings can't be edited until the package is installed.
             _managerCard.IsEnabled = installed;

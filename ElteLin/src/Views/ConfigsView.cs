@@ -218,7 +218,7 @@ public sealed class ConfigsView : UserControl
             Actions.Remember(unit, quiet: true);
             // The entry is looked up by key rather than by unit.Id, because FromField may have
             // made a fresh Guid that is not the id the cache holds for these parameters.
-            _currentId = FindKey(unit)?.Id;
+            _currentId = FindByKey(unit)?.Id;
         }
     }
 
@@ -229,7 +229,7 @@ public sealed class ConfigsView : UserControl
         if (await Actions.InstallServiceAsync(unit.Args, unit.Title.Length > 0 ? unit.Title : Lang.T("конфигурация из поля")))
         {
             Actions.Remember(unit, quiet: true);
-            _currentId = FindKey(unit)?.Id;
+            _currentId = FindByKey(unit)?.Id;
         }
     }
 
@@ -251,10 +251,10 @@ public sealed class ConfigsView : UserControl
         }
         // A Full result means the entry was not stored, so _currentId keeps its old value instead
         // of pointing at something that is not in the cache.
-        if (Actions.Remember(unit, quiet: false) != AddResult.Full) _currentId = FindKey(unit)?.Id;
+        if (Actions.Remember(unit, quiet: false) != AddResult.Full) _currentId = FindByKey(unit)?.Id;
     }
 
-    private static ConfigUnit? FindKey(ConfigUnit unit) => Session.Library.Items.FirstOrDefault(i => ConfigLibrary.Key(i) == ConfigLibrary.Key(unit));
+    private static ConfigUnit? FindByKey(ConfigUnit unit) => Session.Library.Items.FirstOrDefault(i => ConfigLibrary.Key(i) == ConfigLibrary.Key(unit));
 
     private void Check()
     {
@@ -262,10 +262,9 @@ public sealed class ConfigsView : UserControl
         // Check only prepares the line and lists missing files. It does not start anything or add
         // to the cache.
         var missing = Actions.Prepare(FromField().Args, out var line);
-        var package = Session.Package;
         // The preview shows the exe path in quotes before the prepared line, then either the
         // missing-file report or the all-clear message.
-        _preview.Text = "\"" + package.Winws + "\" " + line + "\n\n"
+        _preview.Text = "\"" + Session.Package.Winws + "\" " + line + "\n\n"
             + (missing ?? Lang.T("Проблем не найдено: все файлы на месте."));
         _preview.IsVisible = true;
         if (missing != null) Session.Notify(missing, Level.Warn);
@@ -300,9 +299,8 @@ public sealed class ConfigsView : UserControl
     private void Rebuild()
     {
         var lib = Session.Library;
-        // The 200 is the cache capacity also given in the header tooltip. Both must change
-        // together.
-        _counter.Text = Lang.F("{0} из {1} · закреплено {2}", lib.Items.Count, 200, lib.Pinned);
+        // The cache capacity is also given in the header tooltip. Both must change together.
+        _counter.Text = Lang.F("{0} из {1} · закреплено {2}", lib.Items.Count, ConfigLibrary.Capacity, lib.Pinned);
         _rows.Children.Clear();
         // The empty-state text tells an empty cache apart from a search with no matches.
         var view = lib.View(_search.Text ?? "");

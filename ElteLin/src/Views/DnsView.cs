@@ -74,7 +74,7 @@ public sealed class DnsView : UserControl
             + "заданные вручную серверы вернутся, автоматические снова станут автоматическими.");
         var read = Ui.Btn("ОБНОВИТЬ", () => _ = ReadAsync(), "small", "Прочитать адаптеры ещё раз.");
 
-        var mode = Ui.Card("РЕЖИМ", Ui.VStack(8,
+        var modeCard = Ui.Card("РЕЖИМ", Ui.VStack(8,
             Ui.HStack(10, Ui.Text("Провайдер DNS:", "caption"), _mode.Panel),
             customRow, _customNote,
             Ui.Wrap(_apply, _restore), _status,
@@ -84,12 +84,12 @@ public sealed class DnsView : UserControl
             "Обход трафика бессилен, пока провайдер подменяет ответы DNS для заблокированных сайтов. "
             + "Безопасный DNS (DoH) прячет запросы от провайдера.");
 
-        var adapters = Ui.Card("АДАПТЕРЫ", Ui.VStack(8, Ui.HStack(8, read), _adapters),
+        var adaptersCard = Ui.Card("АДАПТЕРЫ", Ui.VStack(8, Ui.HStack(8, read), _adapters),
             "Сетевые адаптеры, у которых есть маршрут в интернет. Здесь видно, какие DNS-серверы "
             + "действуют сейчас и заданы ли они вручную.");
 
         Content = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Content =
-            new StackPanel { Margin = new Thickness(14, 12, 18, 14), Spacing = 12, Children = { mode, adapters } } };
+            new StackPanel { Margin = new Thickness(14, 12, 18, 14), Spacing = 12, Children = { modeCard, adaptersCard } } };
 
         // The restore button tracks HasBackup on every session refresh, and not only after this
         // view's own actions.

@@ -385,14 +385,14 @@ public sealed class ListSetsPanel
     {
         // The second value counts lines that were dropped. A nonzero count turns the notice into a
         // warning and adds the dropped number.
-        var (domains, service) = Sets.SetMySites(Ticked(), _mine.Text ?? "");
+        var (domains, dropped) = Sets.SetMySites(Ticked(), _mine.Text ?? "");
         // Reloading after the save sets the saved baseline to the normalised stored domains.
         // MineEdited is then false even if parsing changed or dropped lines.
         LoadMine();
         Session.Notify(Lang.F("Мои сайты сохранены: своих доменов {0}, с сервисами всего {1}{2}.",
             Fmt(domains), Fmt(Sets.MySites.Count),
-            service > 0 ? Lang.F(", отброшено строк: {0}", service) : ""),
-            service > 0 ? Level.Warn : Level.Ok);
+            dropped > 0 ? Lang.F(", отброшено строк: {0}", dropped) : ""),
+            dropped > 0 ? Level.Warn : Level.Ok);
         Session.ReportApplied(Session.ApplyLists());
         Rebuild();
     }
@@ -543,7 +543,7 @@ public sealed class ListSetsPanel
     {
         try
         {
-            var clipboard = (Session.Owner as TopLevel)?.Clipboard;
+            var clipboard = Session.Owner?.Clipboard;
             // A missing window or clipboard gives null here, and null is reported the same way as
             // an empty clipboard.
             var text = clipboard == null ? null : await clipboard.TryGetTextAsync();

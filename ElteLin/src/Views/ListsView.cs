@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using ElteLin.Core;
-using Qs = ElteLin.Core.Lang;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,7 +51,7 @@ public sealed class ListsView : UserControl
             "Записывает список в файл. Изменения подхватываются при следующем запуске обхода.");
         _revert = Btn("ОТМЕНИТЬ ПРАВКУ", LoadFile, "",
             "Возвращает текст из файла, как он был.");
-        var os = Btn("В БЛОКНОТЕ", () =>
+        var openList = Btn("В БЛОКНОТЕ", () =>
         {
             var p = Path.Combine(Session.Package.Lists, _files.Selected);
             // The external editor is opened only for a file that already exists. An unsaved user
@@ -64,7 +63,7 @@ public sealed class ListsView : UserControl
             _files.Panel,
             _fileNote,
             _editor,
-            Wrap(_save, _revert, os)), "Файлы списков пакета Zapret (Flowseal). Исключения — ваши, остальные лежат в пакете и обновляются вместе с ним. Свои сайты — в карточке МОИ САЙТЫ.");
+            Wrap(_save, _revert, openList)), "Файлы списков пакета Zapret (Flowseal). Исключения — ваши, остальные лежат в пакете и обновляются вместе с ним. Свои сайты — в карточке МОИ САЙТЫ.");
 
         // IPSet
         var upd = Btn("ОБНОВИТЬ СПИСОК IPSET", () => UpdateIpsetAsync(), "run",
@@ -88,13 +87,13 @@ public sealed class ListsView : UserControl
             Note("Нужен, чтобы заработали веб-версия Telegram и голосовой чат Discord.")),
             "Файл hosts связывает имена сайтов с адресами раньше, чем спросят DNS. Flowseal держит небольшой блок записей, которые чинят Telegram и голос Discord.");
 
-        var sets = _sets = new ListSetsPanel();
+        _sets = new ListSetsPanel();
         var left = new StackPanel { Spacing = 12 };
-        left.Children.Add(sets.Mine);
-        left.Children.Add(sets.Github);
+        left.Children.Add(_sets.Mine);
+        left.Children.Add(_sets.Github);
         left.Children.Add(listsCard);
         var right = new StackPanel { Spacing = 12 };
-        right.Children.Add(sets.Own);
+        right.Children.Add(_sets.Own);
         right.Children.Add(ipsetCard);
         right.Children.Add(hostsCard);
         var grid = new Grid { Margin = new Thickness(14, 12, 18, 14), ColumnSpacing = 12 };
@@ -110,11 +109,11 @@ public sealed class ListsView : UserControl
         Session.Refresh += () => { UpdateIpsetStatus(); UpdateHostsButtons(); };
         // A language change reloads the file from disk, which discards unsaved edits in the
         // editor.
-        Qs.Changed += () => { LoadFile(); UpdateIpsetStatus(); UpdateHostsButtons(); };
+        Lang.Changed += () => { LoadFile(); UpdateIpsetStatus(); UpdateHostsButtons(); };
         LoadFile();
         UpdateIpsetStatus();
         UpdateHostsButtons();
-        _hostsStatus.Text = Qs.T("Не проверялся. Нажмите ПРОВЕРИТЬ.");
+        _hostsStatus.Text = Lang.T("Не проверялся. Нажмите ПРОВЕРИТЬ.");
     }
 
     /// <summary>
@@ -141,9 +140,9 @@ public sealed class ListsView : UserControl
             // both line-ending styles count the same.
             var lines = _loaded.Split('\n').Count(l => l.Trim().Length > 0);
             _fileNote.Text = exists
-                ? Qs.F("{0} · строк: {1}", path, lines)
-                : meta.Editable ? Qs.F("Файла ещё нет: он появится при сохранении или при первом запуске обхода ({0})", path)
-                                : Qs.F("Файла нет: {0}", path);
+                ? Lang.F("{0} · строк: {1}", path, lines)
+                : meta.Editable ? Lang.F("Файла ещё нет: он появится при сохранении или при первом запуске обхода ({0})", path)
+                                : Lang.F("Файла нет: {0}", path);
         }
         catch (Exception ex)
         {
@@ -169,7 +168,7 @@ public sealed class ListsView : UserControl
             // editor produces a file holding a single CRLF.
             SafeFile.WriteAllText(path, text.TrimEnd('\r', '\n') + "\r\n");
             _loaded = text;
-            Session.Notify(Qs.F("Список сохранён: {0}", meta.Id), Level.Ok);
+            Session.Notify(Lang.F("Список сохранён: {0}", meta.Id), Level.Ok);
             // Reloading replaces _loaded and the editor text with what is now on disk, so the
             // assignment above only matters if this reload throws.
             LoadFile();
@@ -180,15 +179,15 @@ public sealed class ListsView : UserControl
     private void UpdateIpsetStatus()
     {
         var pkg = Session.Package;
-        if (!pkg.Exists) { _ipsetStatus.Text = Qs.T("Zapret не установлен."); return; }
+        if (!pkg.Exists) { _ipsetStatus.Text = Lang.T("Zapret не установлен."); return; }
         var mode = pkg.ReadIpset();
         var ipsetPath = Path.Combine(pkg.Lists, "ipset-all.txt");
         // This count includes blank lines, unlike the editor and download counts, so the numbers
         // can differ for the same file.
         var n = File.Exists(ipsetPath) ? File.ReadLines(ipsetPath).Count() : 0;
-        _ipsetStatus.Text = Qs.F("Режим: {0} · строк в ipset-all.txt: {1}{2}",
-            mode == IpsetMode.Loaded ? Qs.T("СПИСОК") : mode == IpsetMode.Any ? Qs.T("ВСЕ") : Qs.T("НЕТ"),
-            n, pkg.HasIpsetBackup ? " · " + Qs.T("копия списка есть") : "");
+        _ipsetStatus.Text = Lang.F("Режим: {0} · строк в ipset-all.txt: {1}{2}",
+            mode == IpsetMode.Loaded ? Lang.T("СПИСОК") : mode == IpsetMode.Any ? Lang.T("ВСЕ") : Lang.T("НЕТ"),
+            n, pkg.HasIpsetBackup ? " · " + Lang.T("копия списка есть") : "");
     }
 
     private async Task UpdateIpsetAsync()
@@ -196,20 +195,20 @@ public sealed class ListsView : UserControl
         var pkg = Session.Package;
         if (!pkg.Exists) { Session.Notify("Zapret не установлен.", Level.Warn); return; }
         var lines = 0;
-        if (await Session.RunAsync(Qs.T("Обновление списка IPSet"), async (_, cancel) =>
+        if (await Session.RunAsync(Lang.T("Обновление списка IPSet"), async (_, cancel) =>
         {
             var text = await Net.GetTextAsync("https://raw.githubusercontent.com/Flowseal/zapret-discord-youtube/refs/heads/main/.service/ipset-service.txt", 60, cancel);
             // A blank reply or an HTML page aborts before writing, so the existing ipset-all.txt
             // stays untouched.
             if (string.IsNullOrWhiteSpace(text) || text.Contains("<html", System.StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException(Qs.T("GitHub вернул не список адресов. Старый список оставлен."));
+                throw new InvalidOperationException(Lang.T("GitHub вернул не список адресов. Старый список оставлен."));
             lines = text.Split('\n').Count(l => l.Trim().Length > 0);
             // The lists folder may not exist yet, so it is created before the write.
             Directory.CreateDirectory(pkg.Lists);
             SafeFile.WriteAllText(Path.Combine(pkg.Lists, "ipset-all.txt"), text);
         }))
         {
-            Session.Notify(Qs.F("Список IPSet обновлён: адресов {0}. Перезапустите обход.", lines), Level.Ok);
+            Session.Notify(Lang.F("Список IPSet обновлён: адресов {0}. Перезапустите обход.", lines), Level.Ok);
             // Lists are reapplied only when an enabled IP set depends on the new addresses.
             if (Session.Sets.Items.Any(i => i.Enabled && i.Kind == ListKind.Ips))
                 Session.ApplyLists();
@@ -232,20 +231,20 @@ public sealed class ListsView : UserControl
     {
         try
         {
-            _hostsStatus.Text = Qs.T("Скачиваю эталонный hosts…");
+            _hostsStatus.Text = Lang.T("Скачиваю эталонный hosts…");
             _remoteHosts = await Hosts.FetchAsync();
             var state = Hosts.Compare(_remoteHosts, out _, out var details);
             _hostsStatus.Text = state switch
             {
-                HostsState.UpToDate => Qs.T("Файл hosts актуален."),
-                HostsState.Missing => Qs.T("В hosts нет блока Flowseal: Telegram и голос Discord могут не работать. Нажмите ЗАПИСАТЬ В HOSTS."),
-                HostsState.Partial => Qs.T("В hosts есть похожий блок, скопированный вручную, но не такой же. Замените его сами: ОТКРЫТЬ HOSTS."),
-                _ => Qs.T("Файл hosts не читается."),
+                HostsState.UpToDate => Lang.T("Файл hosts актуален."),
+                HostsState.Missing => Lang.T("В hosts нет блока Flowseal: Telegram и голос Discord могут не работать. Нажмите ЗАПИСАТЬ В HOSTS."),
+                HostsState.Partial => Lang.T("В hosts есть похожий блок, скопированный вручную, но не такой же. Замените его сами: ОТКРЫТЬ HOSTS."),
+                _ => Lang.T("Файл hosts не читается."),
             };
         }
         catch (Exception ex)
         {
-            _hostsStatus.Text = Qs.F("Не удалось скачать: {0}", ex.Message);
+            _hostsStatus.Text = Lang.F("Не удалось скачать: {0}", ex.Message);
             // A failed download clears the cached copy, so a stale block can never be written
             // afterwards.
             _remoteHosts = "";
@@ -267,7 +266,7 @@ public sealed class ListsView : UserControl
         if (Session.Owner != null && !await Dialogs.Confirm(Session.Owner, "Системный файл hosts будет изменён: в его конец добавится блок Flowseal между двумя строками-метками. Копия прежнего файла сохранится в ._runtime.\n\nЗаписать?", "ЗАПИСАТЬ"))
             return;
         var err = Hosts.Apply(_remoteHosts);
-        Session.Notify(err == null ? Qs.T("Блок записан в hosts.") : Qs.T(err), err == null ? Level.Ok : Level.Warn);
+        Session.Notify(err == null ? Lang.T("Блок записан в hosts.") : Lang.T(err), err == null ? Level.Ok : Level.Warn);
         // When the error reports a similar hand-copied block, hosts is opened so the user can
         // replace it manually.
         if (err != null && err.Contains("похожий блок"))
@@ -282,7 +281,7 @@ public sealed class ListsView : UserControl
         if (Session.Owner != null && !await Dialogs.Confirm(Session.Owner, "Из файла hosts будет убран блок, который записала эта программа. Остальное не изменится.\n\nУбрать?", "УБРАТЬ БЛОК", danger: true))
             return;
         var err = Hosts.Remove();
-        Session.Notify(err ?? Qs.T("Блок убран из hosts."), err == null ? Level.Ok : Level.Warn);
+        Session.Notify(err ?? Lang.T("Блок убран из hosts."), err == null ? Level.Ok : Level.Warn);
         await CheckHostsAsync();
     }
 }

@@ -219,7 +219,7 @@ namespace ElteLin.Views
             {
                 // The process, driver and file-system queries run off the UI thread. The await
                 // resumes on the UI thread, so the controls below can be set directly.
-                var (installed, version, runs, driver, backed) = await Task.Run(() => (
+                var (installed, version, runs, driver, dirExists) = await Task.Run(() => (
                     Zapret2.Installed, Zapret2.Version(), Bypass.Running("winws2"),
                     Driver.State(), Directory.Exists(Zapret2.Dir)));
 
@@ -253,7 +253,7 @@ namespace ElteLin.Views
                 // only while the state is "RUNNING".
                 _stopDriver.IsEnabled = free && driver == "RUNNING";
                 _removeDriver.IsEnabled = free && driver != "";
-                _uninstall.IsEnabled = free && backed;
+                _uninstall.IsEnabled = free && dirExists;
             }
             finally
             {
