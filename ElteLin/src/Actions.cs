@@ -145,14 +145,14 @@ public static class Actions
     {
         var n = await Task.Run(() =>
         {
-            var value = Bypass.Stop("winws");
+            var stopped = Bypass.Stop("winws");
             if (ZapretService.State() is "RUNNING" or "START_PENDING")
             {
                 var err = ZapretService.Stop();
                 if (err is not null) Log.Warn(err);
-                else { Log.Info(Lang.T("Служба zapret остановлена (она остаётся установленной)")); value++; }
+                else { Log.Info(Lang.T("Служба zapret остановлена (она остаётся установленной)")); stopped++; }
             }
-            return value;
+            return stopped;
         });
         Session.Notify(n > 0 ? Lang.T("Обход остановлен") : Lang.T("Обход не работал"), Level.Note);
         Session.Changed();

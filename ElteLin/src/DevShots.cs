@@ -72,7 +72,7 @@ public static class DevShots
                     // Pages other than the three app pages are opened from an app page, taken from
                     // BRITEREL_SHOT_APP or else "zapret", so they show that app's context.
                     if (page is not ("zapret" or "zapret2" or "byedpi"))
-                        window.Go(Environment.GetEnvironmentVariable("BRITEREL_SHOT_APP") is { Length: > 0 } ag ? ag : "zapret");
+                        window.Go(Environment.GetEnvironmentVariable("BRITEREL_SHOT_APP") is { Length: > 0 } app ? app : "zapret");
                     window.Go(page);
                     await Task.Delay(900);
                     // Rim values become a three-digit percent, so 0.35 gives "-rim035"; without
@@ -102,7 +102,7 @@ public static class DevShots
                 var extra = v is Avalonia.Controls.Shapes.Shape sh
                     ? $" fill={sh.Fill} stroke={sh.Stroke} [{sh.GetDiagnostic(Avalonia.Controls.Shapes.Shape.FillProperty).Priority} {sh.GetDiagnostic(Avalonia.Controls.Shapes.Shape.FillProperty).Diagnostic}] logical parent {((ILogical)sh).LogicalParent?.GetType().Name}"
                     : v is Border bd ? $" bg={bd.Background} border={bd.BorderBrush}" : "";
-                tree.AppendLine($"{new string(' ', depth * 2)}{v.GetType().Name} #{((StyledElement?)v)?.Name} [{string.Join(",", ((StyledElement?)v)?.Classes ?? new Classes())}] {v.Bounds}{extra}");
+                tree.AppendLine($"{new string(' ', depth * 2)}{v.GetType().Name} #{v.Name} [{string.Join(",", v.Classes)}] {v.Bounds}{extra}");
             }
             File.WriteAllText(Path.Combine(Dir, "traymenu-tree.txt"), tree.ToString());
             foreach (var icon in new[] { "square", "power" })

@@ -79,7 +79,7 @@ public sealed class MainWindow : Window
     /// the window is then kept off screen and out of the taskbar.</summary>
     private static bool Offscreen => DevShots.Dir is not null || Environment.GetEnvironmentVariable("BRITEREL_DEV_OFFSCREEN") == "1";
 
-    //------------------------------------------------ tray (M5)
+    //------------------------------------------------ tray
     private TrayIcon? _tray;
     private NativeMenuItem? _trayShow;
     private NativeMenuItem? _trayStart;
@@ -226,8 +226,8 @@ public sealed class MainWindow : Window
             Session.Settings.Save();
             App.SetFontStep(Session.Settings.FontStep);
         };
-        foreach (var chip in new[] { languages.Panel, themes.Panel, zoom.Panel })
-            chip.VerticalAlignment = VerticalAlignment.Center;
+        foreach (var panel in new[] { languages.Panel, themes.Panel, zoom.Panel })
+            panel.VerticalAlignment = VerticalAlignment.Center;
         var settings = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 2, 0), Children =
         {
             languages.Panel,
@@ -269,18 +269,18 @@ public sealed class MainWindow : Window
         #endregion
 
         #region footers
-        var openLog = Ui.Btn("КОПИРОВАТЬ", () => _ = CopyJournalAsync(), "small", "Копирует журнал в буфер обмена.");
+        var copyLog = Ui.Btn("КОПИРОВАТЬ", () => _ = CopyJournalAsync(), "small", "Копирует журнал в буфер обмена.");
         var clearLog = Ui.Btn("ОЧИСТИТЬ", () => _journal.Children.Clear(), "small", "Очищает окно журнала. Файл журнала за день остаётся в ._runtime\\logs.");
         var folder = Ui.Btn("ПАПКА ЖУРНАЛОВ", () => Exec.Open(Paths.Logs), "small", "Открыть папку с файлами журнала: по одному на день.");
         var logTitle = Ui.Text("ЖУРНАЛ", "cardtitle");
         logTitle.VerticalAlignment = VerticalAlignment.Center;
         logTitle.Margin = new Thickness(0, 0, 10, 5);
-        var doclead = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(10, 6, 10, 0), Children = { logTitle, openLog, clearLog, folder } };
+        var logHeader = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(10, 6, 10, 0), Children = { logTitle, copyLog, clearLog, folder } };
         var logGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
-        Grid.SetRow(doclead, 0);
+        Grid.SetRow(logHeader, 0);
         Grid.SetRow(_journalScroll, 1);
         _journalScroll.Margin = new Thickness(10, 0, 10, 8);
-        logGrid.Children.Add(doclead);
+        logGrid.Children.Add(logHeader);
         logGrid.Children.Add(_journalScroll);
         _journalBox.Child = logGrid;
         _journalBox.Height = 210;
@@ -628,8 +628,7 @@ public sealed class MainWindow : Window
             // Reading the three engine states runs off the UI thread; the awaited result is
             // assigned back on the UI thread, so _states is only ever replaced whole and never
             // mutated in place.
-            var states = await Task.Run(() => AppIds.ToDictionary(id => id, Actions.StateOf));
-            _states = states;
+            _states = await Task.Run(() => AppIds.ToDictionary(id => id, Actions.StateOf));
             ApplyLights();
             ApplyButtons();
         }
@@ -758,7 +757,7 @@ public sealed class MainWindow : Window
     }
     #endregion
 
-    //------------------------------------------------ keys and tray (M5)
+    //------------------------------------------------ keys and tray
     private void OnKey(object? sender, KeyEventArgs e)
     {
         if (e.Key == Key.F1) { OpenDocs(); e.Handled = true; return; }

@@ -50,8 +50,8 @@ internal static class SingleInstance
             _mutex.Dispose(); _mutex = null;
             // -1 lets any process take the foreground, so the first instance can raise its window.
             AllowSetForegroundWindow(-1);
-            if (EventWaitHandle.TryOpenExisting(name + "-show", out var hidden))
-                using (hidden) hidden.Set();
+            if (EventWaitHandle.TryOpenExisting(name + "-show", out var showEvent))
+                using (showEvent) showEvent.Set();
             return false;
         }
         catch

@@ -176,10 +176,10 @@ public static class Ui
     /// <summary>A label as button or chip content: plain text, or an icon and its text.</summary>
     private static object Label(string label, double iconSize)
     {
-        var icon = label.StartsWith("icon:") ? 5 : label.StartsWith("brand:") ? 6 : 0;
-        if (icon == 0) return label;
+        var prefix = label.StartsWith("icon:") ? 5 : label.StartsWith("brand:") ? 6 : 0;
+        if (prefix == 0) return label;
         var bar = label.IndexOf('|');
-        var name = bar < 0 ? label[icon..] : label[icon..bar];
+        var name = bar < 0 ? label[prefix..] : label[prefix..bar];
         var text = bar < 0 ? "" : label[(bar + 1)..];
         var row = HStack(6, Icon(name, iconSize, false));
         if (text.Length > 0) row.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
